@@ -187,7 +187,7 @@ public sealed class HostSession : IDisposable
                     {
                         var jpeg = encoder.Encode(frame);
                         // Every frame is a full JPEG, so each one is marked as a key frame.
-                        var packet = VideoPacket.Encode(frameId++, isKeyFrame: true, frame.Width, frame.Height, jpeg);
+                        var packet = VideoPacket.Encode(frameId++, keyframe: true, frame.Width, frame.Height, jpeg);
                         sendTask = _peer.SendMediaAsync(MediaChannel.Video, packet);
                     }
                 }
