@@ -275,10 +275,9 @@ public sealed class ViewerWindow : Form
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
     }
 
-    /// <summary>Mono'da pano değişikliği bildirilmez: pencere etkinken pano metni yoklanır.</summary>
+    /// <summary>Mono'da pano değişikliği bildirilmez: oturum boyunca pano metni yoklanır.</summary>
     private async void PollClipboard()
     {
-        if (!ContainsFocus) return;
         var text = MainWindow.ReadClipboard();
         if (string.IsNullOrEmpty(text) || text == _lastClip) return;
         _lastClip = text;
