@@ -40,7 +40,7 @@ public sealed class MainWindow : Form
     private string? _hostOperator;
     private string? _lastClip;
     private string _target = "";
-    private bool _fromComputers, _signedInOnce, _closing, _stopped;
+    private bool _fromComputers, _closing, _stopped;
 
     public MainWindow(ClientConfig cfg, AppController app)
     {
@@ -108,16 +108,7 @@ public sealed class MainWindow : Form
         _presenceTimer.Tick += (_, _) => QueryPresence();
         _clipTimer.Tick += (_, _) => PollHostClipboard();
 
-        _app.MyIdReady += id => Post(this, () =>
-        {
-            _home.SetOwnId(id);
-            // Kayıtlı giriş yalnız ilk açılışta buradan yapılır; yeniden bağlanmada AppController kendisi yapar.
-            if (!_signedInOnce)
-            {
-                _signedInOnce = true;
-                _settings.SignInSaved();
-            }
-        });
+        _app.MyIdReady += id => Post(this, () => _home.SetOwnId(id));
         _app.Status += s => Post(this, () => SetStatus(s));
         _app.ServerError += (_, message) => Post(this, () => PageMessage(message, error: true));
         _app.ConnectionLost += _ => Post(this, () => SetStatus("Sunucu bağlantısı koptu.", bad: true));

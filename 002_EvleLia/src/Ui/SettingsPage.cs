@@ -145,12 +145,6 @@ public sealed class SettingsPage : Panel
         Relayout();
     }
 
-    /// <summary>Açılışta kayıtlı giriş varsa onunla oturum açar.</summary>
-    public void SignInSaved()
-    {
-        if (_cfg.TryGetSavedCredentials(out var user, out var pass)) SignIn(user, pass, remember: true);
-    }
-
     private async void SignIn(string user, string pass, bool remember)
     {
         if (user.Length == 0 || pass.Length == 0)
