@@ -1,0 +1,128 @@
+using EvleLia.Protocol;
+using EvleLia.Session;
+using Xunit;
+using static EvleLia.Tests.RelayFixture;
+
+namespace EvleLia.Tests;
+
+/// <summary>İki AppController relay stand-in'i üzerinden: kayıt, giriş, oturum, bilet reddi, yeniden bağlanma.</summary>
+[Collection("client")]
+public sealed class SessionTests : IClassFixture<RelayFixture>
+{
+    private readonly RelayFixture _relay;
+    private readonly Side _host, _viewer;
+
+    public SessionTests(RelayFixture relay)
+    {
+        _relay = relay;
+        (_host, _viewer) = (relay.Host, relay.Viewer);
+        _host.Drain();
+        _viewer.Drain();
+    }
+
+    [Fact]
+    public void RegisterGivesIdsAndSignInWorksWithAndWithoutTheCode()
+    {
+        Assert.True(DeviceId.IsValid(_host.App.MyId));
+        Assert.True(DeviceId.IsValid(_viewer.App.MyId));
+        Assert.NotEqual(_host.App.MyId, _viewer.App.MyId);
+
+        Sync(() => _host.App.LoginAsync("mehmet", "mehmet123"));
+        Assert.Equal(new object[] { true, "Mehmet Demir" }, _host.Next("login"));
+
+        int from = _relay.LineCount;
+        Sync(() => _host.App.LoginAsync("ayse", "ayse123"));
+        Assert.Equal("***********67", _host.Next("twofa")[0]);
+        var code = _relay.WaitForLine("SMS code for ayse: ", from)[^6..];
+        Sync(() => _host.App.VerifyCodeAsync((code[0] == '1' ? "2" : "1") + code[1..]));
+        Assert.Equal(new object[] { false, "Doğrulama kodu hatalı." }, _host.Next("login"));
+        Assert.False(_host.App.IsLoggedIn);
+        Sync(() => _host.App.VerifyCodeAsync(code));
+        Assert.Equal(new object[] { true, "Ayşe Yılmaz" }, _host.Next("login"));
+        Assert.True(_host.App.IsLoggedIn);
+        Assert.Equal("ayse@example.com", _host.App.MyEmail);
+    }
+
+    [Fact]
+    public void SessionCarriesScreenInputClipboardAndFilesUntilEnded()
+    {
+        _relay.SignInViewer();
+        Sync(() => _viewer.App.ConnectAsync(_host.App.MyId!));
+        var incoming = _host.Next("incoming");
+        Assert.Equal("Mehmet Demir", incoming[0]);
+        Sync(() => _host.App.ApproveAsync((string)incoming[1]!, accept: true));
+        Assert.Equal(new object?[] { "host", null }, _host.Next("started"));
+        var session = Assert.IsType<ViewerSession>(_viewer.Next("started")[1]);
+
+        // Ekran: ilk kare tam ekrandır; geldiyse host ekran boyutunu da bilir (girdi artık uygulanır).
+        var screen = Screen.PrimaryScreen!.Bounds;
+        Assert.Equal(new object[] { screen.Width, screen.Height }, _viewer.Next("frame"));
+
+        var target = Cursor.Position == new Point(200, 150) ? new Point(300, 250) : new Point(200, 150);
+        session.SendMouseMove(target.X * 65535 / (screen.Width - 1), target.Y * 65535 / (screen.Height - 1));
+        Assert.True(SpinWait.SpinUntil(() => Cursor.Position == target, 10_000), "İmleç gitmedi: " + Cursor.Position);
+
+        Sync(() => session.SendClipboardAsync("görüntüleyenden"));
+        Assert.Equal("görüntüleyenden", _host.Next("clip")[0]);
+        Sync(() => _host.App.SendHostClipboardAsync("paylaşandan"));
+        Assert.Equal("paylaşandan", _viewer.Next("clip")[0]);
+
+        // Dosya: ekran üzerindeki bırakma noktası masaüstüne, noktasız dosya ~/Downloads'a; aynı ad ezilmez.
+        var content = new byte[FileTransfer.ChunkSize + 1000];
+        new Random(7).NextBytes(content);
+        var source = Path.Combine(TestFolders.Root, "rapor.bin");
+        File.WriteAllBytes(source, content);
+        var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+        var received = new List<string>();
+        try
+        {
+            Sync(() => session.SendFileAsync(source, 32767, 32767));
+            received.Add((string)_host.Next("file")[0]!);
+            Sync(() => session.SendFileAsync(source));
+            received.Add((string)_host.Next("file")[0]!);
+            Sync(() => session.SendFileAsync(source));
+            received.Add((string)_host.Next("file")[0]!);
+            Assert.Equal(new[]
+            {
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "rapor.bin"),
+                Path.Combine(downloads, "rapor.bin"), Path.Combine(downloads, "rapor (1).bin"),
+            }, received);
+            Assert.All(received, path => Assert.Equal(content, File.ReadAllBytes(path)));
+        }
+        finally
+        {
+            received.ForEach(File.Delete);
+        }
+
+        Sync(_viewer.App.EndSessionAsync);
+        _viewer.Next("ended");
+        Assert.Equal("Karşı taraf oturumu sonlandırdı.", _host.Next("ended")[0]);
+    }
+
+    [Fact]
+    public void TicketSignedWithAnotherKeyIsRefusedWithoutAsking()
+    {
+        using var other = new Side(_relay, Convert.ToBase64String(TicketKeys.Generate().PublicKey));
+        _relay.SignInViewer();
+        Sync(() => _viewer.App.ConnectAsync(other.App.MyId!));
+        Assert.Equal("refused", _viewer.Next("error")[0]);
+        Assert.False(other.Has("incoming"));
+    }
+
+    [Fact]
+    public void RelayRestartReconnectsRegistersAgainAndSignsInWithSavedCredentials()
+    {
+        _relay.SignInViewer();
+        var ids = new[] { _host.App.MyId, _viewer.App.MyId };
+        _relay.Stop();
+        _relay.Start();
+        var sides = new[] { _host, _viewer };
+        for (int i = 0; i < sides.Length; i++)
+        {
+            sides[i].Next("lost");
+            sides[i].Next("reconnected", 60);
+            Assert.Equal(ids[i], sides[i].Next("id")[0]);
+        }
+        Assert.Equal(new object[] { true, "Mehmet Demir" }, _viewer.Next("login"));
+    }
+}
