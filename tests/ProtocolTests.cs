@@ -143,7 +143,7 @@ public class ProtocolTests
         Assert.StartsWith("{\"kind\":\"incoming\",", json);
         Assert.Contains("\"ticket\":{\"operatorName\":", json);
         Assert.Contains("\"expiresUnix\":1060}", json);
-        Assert.DoesNotContain("null", json);
+        Assert.DoesNotContain(":null", json);
 
         var back = JsonSerializer.Deserialize<ControlMessage>(Encoding.UTF8.GetBytes(json), Json.Options)!;
         Assert.Equal((MsgKind.Incoming, ticket, signature), (back.Kind, back.Ticket, back.Signature));
