@@ -468,6 +468,7 @@ public sealed class AppController : IDisposable
             _peer.Ready += () =>
             {
                 _host?.Start();
+                _ = _host?.ReportElevationAsync(Elevation.IsElevated);
                 Status?.Invoke("Ekran paylaşılıyor.");
             };
             SessionStarted?.Invoke("host", null);
@@ -517,6 +518,10 @@ public sealed class AppController : IDisposable
 
     public Task SendHostClipboardAsync(string text)
         => _host?.SendClipboardAsync(text) ?? Task.CompletedTask;
+
+    /// <summary>Host: yükseltme isteğinin sonucunu (reddedildiyse ya da başlatılamadıysa false) bildirir.</summary>
+    public Task ReportElevationAsync(bool elevated)
+        => _host?.ReportElevationAsync(elevated) ?? Task.CompletedTask;
 
     /// <summary>Canlı oturumda karşı tarafa dosya gönderir.</summary>
     public Task SendFileAsync(string path)

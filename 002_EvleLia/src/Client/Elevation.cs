@@ -37,7 +37,11 @@ public static class Elevation
     {
         try
         {
-            var exe = Environment.ProcessPath;
+            // Under Mono the process is the runtime (mono-sgen); Mono's Process.Start runs the
+            // program's own .exe by itself.
+            var exe = Type.GetType("Mono.Runtime") is not null
+                ? System.Reflection.Assembly.GetEntryAssembly()?.Location
+                : Environment.ProcessPath;
             if (string.IsNullOrEmpty(exe))
             {
                 return false;

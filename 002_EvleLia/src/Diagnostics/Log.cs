@@ -1,8 +1,9 @@
 namespace EvleLia.Diagnostics;
 
 /// <summary>
-/// Basit günlük: her çağrı tek satır (zaman + düzey), konsola ve config.json'ın yanındaki
-/// evlelia.log dosyasına. İş parçacığı güvenli; dosyaya yazılamazsa sessizce geçilir.
+/// Basit günlük: her çağrı tek satır (zaman + düzey), Error ise ardından istisnayı yığın izleriyle,
+/// konsola ve config.json'ın yanındaki evlelia.log dosyasına. İş parçacığı güvenli; dosyaya
+/// yazılamazsa sessizce geçilir.
 /// </summary>
 public static class Log
 {

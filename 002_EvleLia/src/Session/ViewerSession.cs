@@ -64,9 +64,12 @@ public sealed class ViewerSession : IDisposable
     /// <summary>Host ekranı yakalayamıyor mu (UAC güvenli masaüstü, kilit ekranı vb.).</summary>
     public event Action<bool>? CaptureBlocked;
 
+    /// <summary>Host'un yönetici yetkisi durumu: bağlanınca ve her yükseltme isteğinin sonunda.</summary>
+    public event Action<bool>? ElevationState;
+
     /// <summary>
-    /// Control packets are matched by their first byte and minimum length: 3 is the six-byte cursor
-    /// packet and 4 the blocked flag. Shorter packets are ignored.
+    /// Control packets are matched by their first byte and minimum length: 2 is the elevation
+    /// flag, 3 the six-byte cursor packet and 4 the blocked flag. Shorter packets are ignored.
     /// </summary>
     private void OnMedia(MediaChannel channel, ReadOnlyMemory<byte> data)
     {
@@ -82,6 +85,7 @@ public sealed class ViewerSession : IDisposable
                 CursorMoved?.Invoke(vis, px, pz);
             }
             else if (s.Length >= 2 && s[0] == 4) CaptureBlocked?.Invoke(s[1] != 0);
+            else if (s.Length >= 2 && s[0] == 2) ElevationState?.Invoke(s[1] != 0);
         }
         else if (channel == MediaChannel.Clipboard)
         {

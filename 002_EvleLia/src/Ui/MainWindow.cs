@@ -187,7 +187,8 @@ public sealed class MainWindow : Form
     {
         base.OnFormClosing(e);
         if (_stopped || e.Cancel) return;
-        // Kapanış, oturum "bye" ile düzgünce bitip bağlantı kapanana dek (en çok 3 sn) bekletilir.
+        // Kapanış, oturum yerelde kapatılıp sunucu bağlantısı kapanana dek (en çok 3 sn) bekletilir;
+        // karşı taraf bitişi relay'in peerGone'undan öğrenir.
         e.Cancel = true;
         _closing = true;
         _presenceTimer.Stop();
@@ -418,9 +419,16 @@ public sealed class MainWindow : Form
         if (!ConfirmDialog.Ask(this, "Yönetici izni",
                 "Operatör, programın yönetici olarak yeniden başlatılmasını istiyor. Süren oturum kapanır.",
                 yes: "Yeniden başlat", no: "Vazgeç"))
+        {
+            Run(() => _app.ReportElevationAsync(false));
             return;
+        }
         // Yükseltilmiş kopya aynı kimlikle bağlanır; bu kopya kapanır.
         if (Elevation.TryRelaunchAsAdmin()) Close();
-        else SetStatus("Yönetici olarak başlatılamadı.", bad: true);
+        else
+        {
+            SetStatus("Yönetici olarak başlatılamadı.", bad: true);
+            Run(() => _app.ReportElevationAsync(false));
+        }
     }
 }

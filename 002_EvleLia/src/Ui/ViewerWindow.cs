@@ -23,7 +23,7 @@ public sealed class ViewerWindow : Form
     private Bitmap? _frame;
     private Size _frameSize;
     private int _repaintPosted;
-    private bool _blocked, _cursorVisible, _ended;
+    private bool _blocked, _cursorVisible, _ended, _elevationAsked;
     /// <summary>Uzak imleç, 0..65535 ölçeğinde.</summary>
     private Point _cursor;
     private string? _lastClip;
@@ -50,6 +50,7 @@ public sealed class ViewerWindow : Form
             try
             {
                 await _session.RequestElevationAsync();
+                _elevationAsked = true;
                 Status("Yönetici izni istendi; karşı tarafın onayı bekleniyor.");
             }
             catch { Status("Yönetici izni isteği gönderilemedi."); }
@@ -121,6 +122,9 @@ public sealed class ViewerWindow : Form
             InvalidateCursor();
         });
         session.CaptureBlocked += blocked => MainWindow.Post(this, () => { _blocked = blocked; _surface.Invalidate(); });
+        session.ElevationState += elevated => MainWindow.Post(this, () => Status(elevated
+            ? "Karşı taraf yönetici olarak çalışıyor."
+            : _elevationAsked ? "Yönetici izni verilmedi." : "Karşı taraf yönetici olarak çalışmıyor."));
         session.ClipboardText += text => MainWindow.Post(this, () =>
         {
             // Kendi yazdığımız metin geri gönderilmesin.
