@@ -1,3 +1,4 @@
+using System.Reflection;
 using EvleLia.Client;
 using EvleLia.Modes;
 using EvleLia.Ui;
@@ -5,7 +6,7 @@ using Xunit;
 
 namespace EvleLia.Tests;
 
-/// <summary>Yapılandırma dosyası, ana sayfanın ID denetimi ve ölçüm aracı.</summary>
+/// <summary>Yapılandırma dosyası, ana sayfanın ID denetimi, kayıtlı bilgisayarlar sayfası ve ölçüm aracı.</summary>
 [Collection("client")]
 public sealed class ClientTests
 {
@@ -67,6 +68,38 @@ public sealed class ClientTests
         button.PerformClick();
         Assert.Equal("", message.Text);
         Assert.Equal(new[] { "123456789" }, asked);
+    }
+
+    [Fact]
+    public void ComputersPageSearchesByAliasOrIdAndPagesTheList()
+    {
+        var cfg = new ClientConfig();
+        for (int i = 0; i < 23; i++) cfg.AddRecent((100000000 + i).ToString());
+        cfg.SetAlias("100000005", "Muhasebe");
+        using var page = new ComputersPage(cfg, new PresenceState()) { Size = new Size(1000, 700) };
+        var controls = Descendants(page).ToList();
+        var search = controls.OfType<ModernInput>().Single();
+        var list = controls.OfType<ListBox>().Single();
+        var arrows = controls.OfType<IconButton>().OrderBy(b => b.Left).ToArray();
+        var summary = controls.OfType<Label>().Single(l => l.Text.EndsWith("gösteriliyor"));
+        var counter = controls.OfType<Label>().Single(l => l.Text == "1 / 3");
+        string Shown() => $"{summary.Text} | {counter.Text} | {string.Join(",", list.Items.Cast<string>().Select(id => id[^2..]))}";
+        // IconButton'ın tıklaması farenin bırakılmasından gelir; aynı olay burada doğrudan yükseltilir.
+        void Press(Control button) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(button, new object[] { EventArgs.Empty });
+
+        Assert.Equal("Toplam 23 kayıt · 1–10 gösteriliyor | 1 / 3 | 22,21,20,19,18,17,16,15,14,13", Shown());
+        Press(arrows[1]);
+        Press(arrows[1]);
+        Assert.Equal("Toplam 23 kayıt · 21–23 gösteriliyor | 3 / 3 | 02,01,00", Shown());
+        Assert.False(arrows[1].Enabled);
+        Press(arrows[0]);
+        Assert.Equal("Toplam 23 kayıt · 11–20 gösteriliyor | 2 / 3 | 12,11,10,09,08,07,06,05,04,03", Shown());
+
+        search.Text = "muhasebe";
+        Assert.Equal("1 sonuç (23 kayıt içinde) · 1–1 gösteriliyor | 1 / 1 | 05", Shown());
+        search.Text = "100 000 02";
+        Assert.Equal("3 sonuç (23 kayıt içinde) · 1–3 gösteriliyor | 1 / 1 | 22,21,20", Shown());
     }
 
     private static IEnumerable<Control> Descendants(Control control)

@@ -183,11 +183,15 @@ public sealed class Side : IDisposable
             {
                 session.FrameReady += (bmp, w, h) => { bmp.Dispose(); Add("frame", w, h); };
                 session.ClipboardText += text => Add("clip", text);
+                session.ElevationState += elevated => Add("elevated", elevated);
             }
             Add("started", role, session);
         };
         App.SessionEnded += reason => Add("ended", reason);
         App.HostClipboardText += text => Add("clip", text);
+        App.ElevationRequested += () => Add("elevation");
+        App.PasswordChangeResult += (ok, message) => Add("password", ok, message);
+        App.PresenceResult += online => Add("presence", (object)online);
         App.FileReceived += path => Add("file", path);
         App.ConnectionLost += reason => Add("lost", reason);
         App.Reconnected += () => Add("reconnected");

@@ -1,16 +1,24 @@
+using EvleLia.Client;
 using EvleLia.Protocol;
 using EvleLia.Session;
+using EvleLia.Ui;
 using Xunit;
 using static EvleLia.Tests.RelayFixture;
 
 namespace EvleLia.Tests;
 
-/// <summary>İki AppController relay stand-in'i üzerinden: kayıt, giriş, oturum, bilet reddi, yeniden bağlanma.</summary>
+/// <summary>
+/// İki AppController relay stand-in'i üzerinden: kayıt, giriş, parola, durum, oturum, yükseltme, geri bildirim,
+/// bağlantı retleri, yeniden bağlanma.
+/// </summary>
 [Collection("client")]
 public sealed class SessionTests : IClassFixture<RelayFixture>
 {
     private readonly RelayFixture _relay;
     private readonly Side _host, _viewer;
+
+    /// <summary>Geçerli biçimde, relay'in vermediği bir ID.</summary>
+    private const string UnknownId = "123456789";
 
     public SessionTests(RelayFixture relay)
     {
@@ -43,8 +51,8 @@ public sealed class SessionTests : IClassFixture<RelayFixture>
         Assert.Equal("ayse@example.com", _host.App.MyEmail);
     }
 
-    [Fact]
-    public void SessionCarriesScreenInputClipboardAndFilesUntilEnded()
+    /// <summary>Görüntüleyen (mehmet) host'a bağlanır, host onaylar; oturum ve kimliği döner.</summary>
+    private (ViewerSession Session, string Id) Pair()
     {
         _relay.SignInViewer();
         Sync(() => _viewer.App.ConnectAsync(_host.App.MyId!));
@@ -52,7 +60,20 @@ public sealed class SessionTests : IClassFixture<RelayFixture>
         Assert.Equal("Mehmet Demir", incoming[0]);
         Sync(() => _host.App.ApproveAsync((string)incoming[1]!, accept: true));
         Assert.Equal(new object?[] { "host", null }, _host.Next("started"));
-        var session = Assert.IsType<ViewerSession>(_viewer.Next("started")[1]);
+        return (Assert.IsType<ViewerSession>(_viewer.Next("started")[1]), (string)incoming[1]!);
+    }
+
+    private void EndByViewer()
+    {
+        Sync(_viewer.App.EndSessionAsync);
+        _viewer.Next("ended");
+        Assert.Equal("Karşı taraf oturumu sonlandırdı.", _host.Next("ended")[0]);
+    }
+
+    [Fact]
+    public void SessionCarriesScreenInputClipboardAndFilesUntilEnded()
+    {
+        var (session, _) = Pair();
 
         // Ekran: ilk kare tam ekrandır; geldiyse host ekran boyutunu da bilir (girdi artık uygulanır).
         var screen = Screen.PrimaryScreen!.Bounds;
@@ -94,9 +115,81 @@ public sealed class SessionTests : IClassFixture<RelayFixture>
             received.ForEach(File.Delete);
         }
 
-        Sync(_viewer.App.EndSessionAsync);
-        _viewer.Next("ended");
-        Assert.Equal("Karşı taraf oturumu sonlandırdı.", _host.Next("ended")[0]);
+        EndByViewer();
+    }
+
+    [Fact]
+    public void ElevationRequestReachesTheHostAndItsStateReachesTheViewer()
+    {
+        var (session, _) = Pair();
+        // Kanal hazır olunca host kendi durumunu bildirir; "Vazgeç" de false bildirir.
+        Assert.Equal(Elevation.IsElevated, _viewer.Next("elevated")[0]);
+        Sync(session.RequestElevationAsync);
+        _host.Next("elevation");
+        Sync(() => _host.App.ReportElevationAsync(false));
+        Assert.Equal(false, _viewer.Next("elevated")[0]);
+        EndByViewer();
+    }
+
+    [Fact]
+    public void FeedbackAfterAHostSessionReachesTheRelayWithItsSession()
+    {
+        var (_, id) = Pair();
+        EndByViewer();
+        int from = _relay.LineCount;
+        Sync(() => _host.App.SendFeedbackAsync(true, 4, "Yazici sorunu cozuldu"));
+        var line = _relay.WaitForLine("Feedback from " + _host.App.MyId, from);
+        Assert.EndsWith($": session={id} resolved=True rating=4 message=Yazici sorunu cozuldu", line);
+    }
+
+    [Fact]
+    public void PresenceReportsTheOnlineIdOnlineAndAnUnknownOneOffline()
+    {
+        _relay.SignInViewer();
+        var asked = new[] { _host.App.MyId!, UnknownId };
+        Sync(() => _viewer.App.QueryPresenceAsync(asked));
+        var presence = new PresenceState();
+        presence.Apply(asked, (string[])_viewer.Next("presence")[0]!);
+        Assert.True(presence.IsOnline(_host.App.MyId!));
+        Assert.True(presence.IsKnownOffline(UnknownId));
+        Assert.True(presence.IsUnknown(_viewer.App.MyId!));
+    }
+
+    [Fact]
+    public void ConnectToAnOfflineIdOrARequestTheHostDeniesIsRefused()
+    {
+        _relay.SignInViewer();
+        Sync(() => _viewer.App.ConnectAsync(UnknownId));
+        Assert.Equal("offline", _viewer.Next("error")[0]);
+        Assert.False(_host.Has("incoming"));
+
+        Sync(() => _viewer.App.ConnectAsync(_host.App.MyId!));
+        Sync(() => _host.App.ApproveAsync((string)_host.Next("incoming")[1]!, accept: false));
+        Assert.Equal("refused", _viewer.Next("error")[0]);
+        Assert.False(_viewer.Has("started") || _host.Has("started"));
+    }
+
+    [Fact]
+    public void ChangePasswordNeedsTheCurrentOneAndTheNewOneSignsIn()
+    {
+        _relay.SignInViewer();
+        Sync(() => _viewer.App.ChangePasswordAsync("yanlis", "yeni-sifre-1"));
+        Assert.Equal(new object[] { false, "Mevcut şifre hatalı." }, _viewer.Next("password"));
+        Sync(() => _viewer.App.ChangePasswordAsync("mehmet123", "yeni-sifre-1"));
+        Assert.Equal(new object[] { true, "Şifreniz değiştirildi." }, _viewer.Next("password"));
+        try
+        {
+            Sync(() => _viewer.App.LoginAsync("mehmet", "mehmet123"));
+            Assert.Equal(false, _viewer.Next("login")[0]);
+            Sync(() => _viewer.App.LoginAsync("mehmet", "yeni-sifre-1"));
+            Assert.Equal(true, _viewer.Next("login")[0]);
+        }
+        finally
+        {
+            // Öbür testler kayıtlı parolayla girer.
+            Sync(() => _viewer.App.ChangePasswordAsync("yeni-sifre-1", "mehmet123"));
+            _viewer.Next("password");
+        }
     }
 
     [Fact]
