@@ -98,8 +98,8 @@ public sealed class ClientTests
 
         search.Text = "muhasebe";
         Assert.Equal("1 sonuç (23 kayıt içinde) · 1–1 gösteriliyor | 1 / 1 | 05", Shown());
-        search.Text = "100 000 02";
-        Assert.Equal("3 sonuç (23 kayıt içinde) · 1–3 gösteriliyor | 1 / 1 | 22,21,20", Shown());
+        search.Text = "000 02";
+        Assert.Equal("4 sonuç (23 kayıt içinde) · 1–4 gösteriliyor | 1 / 1 | 22,21,20,02", Shown());
     }
 
     private static IEnumerable<Control> Descendants(Control control)
