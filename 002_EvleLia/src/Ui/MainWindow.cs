@@ -416,19 +416,15 @@ public sealed class MainWindow : Form
 
     private void AskElevation()
     {
-        if (!ConfirmDialog.Ask(this, "Yönetici izni",
+        if (ConfirmDialog.Ask(this, "Yönetici izni",
                 "Operatör, programın yönetici olarak yeniden başlatılmasını istiyor. Süren oturum kapanır.",
                 yes: "Yeniden başlat", no: "Vazgeç"))
         {
-            Run(() => _app.ReportElevationAsync(false));
-            return;
-        }
-        // Yükseltilmiş kopya aynı kimlikle bağlanır; bu kopya kapanır.
-        if (Elevation.TryRelaunchAsAdmin()) Close();
-        else
-        {
+            // Yükseltilmiş kopya aynı kimlikle bağlanır; bu kopya kapanır.
+            if (Elevation.TryRelaunchAsAdmin()) { Close(); return; }
             SetStatus("Yönetici olarak başlatılamadı.", bad: true);
-            Run(() => _app.ReportElevationAsync(false));
         }
+        // Vazgeçildi ya da başlatılamadı: operatör izin verilmediğini görür.
+        Run(() => _app.ReportElevationAsync(false));
     }
 }
