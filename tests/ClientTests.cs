@@ -71,6 +71,20 @@ public sealed class ClientTests
     }
 
     [Fact]
+    public void HomePageLaysOutTheRecentsBesideTheGridWhileItsFormIsHidden()
+    {
+        // Sunucuya bağlanamayan açılışta sayfa, penceresi görünmeden yerleşir; sonra ID gelmez.
+        using var form = new Form();
+        var page = new HomePage(new ClientConfig(), new PresenceState());
+        form.Controls.Add(page);
+        page.Size = new Size(1400, 900);
+        var recents = Descendants(page).OfType<RecentsMini>().Single();
+        var card = (CardPanel)recents.Parent!;
+        var link = card.Controls.OfType<LinkLabel>().Single();
+        Assert.True(card.Face.Contains(recents.Bounds) && card.Face.Contains(link.Bounds), $"{card.Face}: {recents.Bounds}, {link.Bounds}");
+    }
+
+    [Fact]
     public void ComputersPageSearchesByAliasOrIdAndPagesTheList()
     {
         var cfg = new ClientConfig();

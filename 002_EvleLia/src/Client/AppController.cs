@@ -26,6 +26,8 @@ public sealed class AppController : IDisposable
     private TicketVerifier? _verifier;
     private bool _stopped;
     private Task? _reconnectLoop;
+    /// <summary>Kopma ve uyanma StartReconnect'i aynı anda farklı iş parçacıklarından çağırabilir.</summary>
+    private readonly object _reconnectGate = new();
 
     private PeerChannel? _peer;
     private HostSession? _host;
@@ -163,16 +165,20 @@ public sealed class AppController : IDisposable
             return;
         }
 
-        // Döngü ZATEN çalışıyorsa tekrar başlatma.
-        var t = _reconnectLoop;
-        // Only a loop that has finished can be replaced. A second concurrent loop would swap
-        // _relay while the first is still using it.
-        if (t != null && !t.IsCompleted)
+        // Döngü ZATEN çalışıyorsa tekrar başlatma. The check and the start are one step under the
+        // lock, so two callers at once cannot both start a loop.
+        lock (_reconnectGate)
         {
-            return;
-        }
+            var t = _reconnectLoop;
+            // Only a loop that has finished can be replaced. A second concurrent loop would swap
+            // _relay while the first is still using it.
+            if (t != null && !t.IsCompleted)
+            {
+                return;
+            }
 
-        _reconnectLoop = Task.Run(ReconnectLoopAsync);
+            _reconnectLoop = Task.Run(ReconnectLoopAsync);
+        }
     }
 
     // Artan bekleme: 2, 4, 8, 15, 30 — sonra 30'da sabit (sınırsız deneme, başarıya kadar).

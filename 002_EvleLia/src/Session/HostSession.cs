@@ -115,6 +115,7 @@ public sealed class HostSession : IDisposable
             var sw = System.Diagnostics.Stopwatch.StartNew();
             double nextDue = 0;
             Task? sendTask = null;
+            RawFrame? pending = null;    // gönderilmeyi bekleyen en yeni kare
             int lastCx = -1, lastCy = -1;
             bool lastCvis = true;
             double? lostSince = null;    // ilk ardışık kaçırma anı
@@ -178,13 +179,16 @@ public sealed class HostSession : IDisposable
 
                     // The pointer update above still runs when no new frame came, so the cursor
                     // keeps moving on a static screen.
-                    if (frame == null || !contentUpdated) continue;   // değişmedi → gönderme (dirty-rect)
+                    if (frame != null && contentUpdated) pending = frame;
+                    if (pending == null) continue;   // değişmedi → gönderme (dirty-rect)
 
                     nextDue = now + frameInterval;
-                    // Backpressure: bir önceki kare hâlâ yazılıyorsa bekleme YOK —
-                    // gecikme biriktirip donma görünümü yapacağına bu kare atlanır.
+                    // Backpressure: bir önceki kare hâlâ yazılıyorsa bekleme YOK — kare saklanır,
+                    // yazım bitince en yenisi gönderilir; ekran sonra dursa da son hali gider.
                     if (sendTask == null || sendTask.IsCompleted)
                     {
+                        frame = pending;
+                        pending = null;
                         var jpeg = encoder.Encode(frame);
                         // Every frame is a full JPEG, so each one is marked as a key frame.
                         var packet = VideoPacket.Encode(frameId++, keyframe: true, frame.Width, frame.Height, jpeg);

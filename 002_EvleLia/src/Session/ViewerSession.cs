@@ -102,9 +102,9 @@ public sealed class ViewerSession : IDisposable
                 RemoteWidth = w;
                 RemoteHeight = h;
                 // The bitmap goes to the FrameReady handler, which must dispose of it; it is
-                // raised off the UI thread.
+                // raised off the UI thread. With no handler it is disposed here.
                 var bmp = _decoder.Decode(jpeg);   // sahiplik UI'da
-                FrameReady?.Invoke(bmp, w, h);
+                if (FrameReady is { } ready) ready(bmp, w, h); else bmp.Dispose();
             }
             catch (Exception ex)
             {

@@ -24,6 +24,8 @@ public sealed class FeedbackDialog : Form
     readonly ToggleChip _yes, _no;
     readonly string _operator;
     static readonly Color StarOn = Color.FromArgb(245, 181, 30);
+    // Shared by every dialog, so showing it again creates no new fonts.
+    static readonly Font StarFont = new(Theme.FontBody.FontFamily, 22f), MessageFont = new(Theme.FontBody.FontFamily, 10.5f);
     const int W = 440, H = 474;
 
     public FeedbackDialog(string operatorName)
@@ -50,7 +52,7 @@ public sealed class FeedbackDialog : Form
             int idx = i + 1;
             var star = new Label
             {
-                Text = "★", Font = new Font(Theme.FontBody.FontFamily, 22f),
+                Text = "★", Font = StarFont,
                 ForeColor = Theme.CardBorder, AutoSize = false, Size = new Size(42, 42),
                 Location = new Point(pad - 4 + i * 46, 250),
                 TextAlign = ContentAlignment.MiddleCenter,
@@ -67,7 +69,7 @@ public sealed class FeedbackDialog : Form
         _msg = new TextBox
         {
             BorderStyle = BorderStyle.None, BackColor = Theme.InputFill, ForeColor = Theme.Text,
-            Font = new Font(Theme.FontBody.FontFamily, 10.5f), Multiline = true,
+            Font = MessageFont, Multiline = true,
             Bounds = new Rectangle(pad + 14, 318, w - 28, 50),
             PlaceholderText = "Eklemek istediğiniz bir şey var mı? (isteğe bağlı)"
         };

@@ -35,6 +35,8 @@ public sealed class HomePage : Panel
     private readonly RecentsMini _recents;
     private readonly LinkLabel _seeAll;
     private readonly System.Windows.Forms.Timer _copyReset;
+    /// <summary>Son yerleşimde "Son bağlantılar" yanda mı; gizli üst pencerede Visible false okunur.</summary>
+    private bool _recentsSide;
 
     /// <summary>İçerik alanının en büyük genişliği.</summary>
     private const int MaxContentW = 1620;
@@ -340,7 +342,7 @@ public sealed class HomePage : Panel
 
         // Visibility is set before LayoutInner, which skips the recents controls when the card is
         // hidden.
-        _recentsCard.Visible = recentsSide;
+        _recentsCard.Visible = _recentsSide = recentsSide;
         if (recentsSide)
         {
             int rx = left + contentW - Gut - recentsW;
@@ -381,7 +383,7 @@ public sealed class HomePage : Panel
         _settingsSub.Location = new Point(ac.X + 26, ac.Y + 132);
         _openSettings.Bounds = new Rectangle(ac.X + 26, ac.Bottom - 44 - 24, Fit(ac, 136), 44);
 
-        if (!_recentsCard.Visible) return;
+        if (!_recentsSide) return;
         Rectangle rc = _recentsCard.Face;
         // The link is right-aligned by its preferred width, so longer link text grows leftward.
         _seeAll.Location = new Point(rc.Right - 26 - _seeAll.PreferredWidth, rc.Y + 28);

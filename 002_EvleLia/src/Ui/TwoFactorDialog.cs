@@ -15,6 +15,8 @@ public sealed class TwoFactorDialog : Form
     private readonly TextBox _code;
     private readonly Label _error;
     private readonly string _phone;
+    /// <summary>Hane kutusunun yazı tipi; her pencerede yenisi yaratılıp sızmasın diye tek.</summary>
+    private static readonly Font CodeFont = new("Consolas", 24f, FontStyle.Bold);
 
     /// <summary>Operatör "Doğrula" dediğinde ya da 6 hane yazıldığında, yazılan kod haliyle.</summary>
     public event Action<string>? CodeSubmitted;
@@ -41,7 +43,7 @@ public sealed class TwoFactorDialog : Form
             BorderStyle = BorderStyle.None,
             BackColor = Theme.InputFill,
             ForeColor = Theme.Text,
-            Font = new Font("Consolas", 24f, FontStyle.Bold),
+            Font = CodeFont,
             TextAlign = HorizontalAlignment.Center,
             MaxLength = 6,
             Bounds = new Rectangle(46, 150, contentW - 28, 40)
