@@ -162,12 +162,15 @@ public sealed class Side : IDisposable
     public ClientConfig Cfg { get; }
     public AppController App { get; }
 
-    public Side(RelayFixture relay, string? publicKey = null)
+    /// <summary>Görüntüleyenin her karesinde rengi okunan ekran noktası.</summary>
+    public Point Probe { get; set; }
+
+    public Side(RelayFixture relay, string? publicKey = null, int? port = null)
     {
         Cfg = new ClientConfig
         {
             Fingerprint = Guid.NewGuid().ToString("N"),
-            ServerWsUrl = $"ws://127.0.0.1:{relay.Port}/evlelia/ws",
+            ServerWsUrl = $"ws://127.0.0.1:{port ?? relay.Port}/evlelia/ws",
             ServerPublicKeyBase64 = publicKey ?? relay.PublicKey,
         };
         App = new AppController(Cfg);
@@ -181,7 +184,7 @@ public sealed class Side : IDisposable
             // Olay, kanal başlamadan önce gelir: ilk kare kaçmaz.
             if (session is not null)
             {
-                session.FrameReady += (bmp, w, h) => { bmp.Dispose(); Add("frame", w, h); };
+                session.FrameReady += (bmp, w, h) => { Add("pixel", bmp.GetPixel(Probe.X, Probe.Y)); bmp.Dispose(); Add("frame", w, h); };
                 session.ClipboardText += text => Add("clip", text);
                 session.ElevationState += elevated => Add("elevated", elevated);
             }
@@ -216,4 +219,54 @@ public sealed class Side : IDisposable
     }
 
     public void Dispose() => App.Dispose();
+}
+
+/// <summary>
+/// Relay'e tek bağlantıyı taşıyan ara hat. Hold, istemciden relay'e akışı tıkalı bir ağdaki gibi durdurur:
+/// istemcinin soket tamponları dolunca gönderimi bekler. Release akışı sürdürür; Sent, relay'e geçen bayttır.
+/// </summary>
+public sealed class HeldLink : IDisposable
+{
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly ManualResetEventSlim _open = new(true);
+    private long _sent;
+
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+    public long Sent => Interlocked.Read(ref _sent);
+
+    public HeldLink(int relayPort)
+    {
+        _listener.Start();
+        Task.Run(async () =>
+        {
+            using var client = await _listener.AcceptTcpClientAsync();
+            using var relay = new TcpClient();
+            await relay.ConnectAsync(IPAddress.Loopback, relayPort);
+            _ = relay.GetStream().CopyToAsync(client.GetStream());
+            var buffer = new byte[64 * 1024];
+            int n;
+            while (_open.Wait(Timeout.Infinite) && (n = await client.GetStream().ReadAsync(buffer, 0, buffer.Length)) > 0)
+            {
+                await relay.GetStream().WriteAsync(buffer, 0, n);
+                Interlocked.Add(ref _sent, n);
+            }
+        });
+    }
+
+    public void Hold() => _open.Reset();
+
+    public void Release() => _open.Set();
+
+    /// <summary>İki saniye boyunca hattan bir kare geçmeyinceye (yalnız küçük paketler) kadar bekler.</summary>
+    public void WaitQuiet()
+    {
+        long last;
+        do { last = Sent; Thread.Sleep(2000); } while (Sent - last > 8192);
+    }
+
+    public void Dispose()
+    {
+        _listener.Stop();
+        _open.Set();
+    }
 }

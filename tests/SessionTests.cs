@@ -1,3 +1,5 @@
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using EvleLia.Client;
 using EvleLia.Protocol;
 using EvleLia.Session;
@@ -52,22 +54,23 @@ public sealed class SessionTests : IClassFixture<RelayFixture>
     }
 
     /// <summary>Görüntüleyen (mehmet) host'a bağlanır, host onaylar; oturum ve kimliği döner.</summary>
-    private (ViewerSession Session, string Id) Pair()
+    private (ViewerSession Session, string Id) Pair(Side? host = null)
     {
+        host ??= _host;
         _relay.SignInViewer();
-        Sync(() => _viewer.App.ConnectAsync(_host.App.MyId!));
-        var incoming = _host.Next("incoming");
+        Sync(() => _viewer.App.ConnectAsync(host.App.MyId!));
+        var incoming = host.Next("incoming");
         Assert.Equal("Mehmet Demir", incoming[0]);
-        Sync(() => _host.App.ApproveAsync((string)incoming[1]!, accept: true));
-        Assert.Equal(new object?[] { "host", null }, _host.Next("started"));
+        Sync(() => host.App.ApproveAsync((string)incoming[1]!, accept: true));
+        Assert.Equal(new object?[] { "host", null }, host.Next("started"));
         return (Assert.IsType<ViewerSession>(_viewer.Next("started")[1]), (string)incoming[1]!);
     }
 
-    private void EndByViewer()
+    private void EndByViewer(Side? host = null)
     {
         Sync(_viewer.App.EndSessionAsync);
         _viewer.Next("ended");
-        Assert.Equal("Karşı taraf oturumu sonlandırdı.", _host.Next("ended")[0]);
+        Assert.Equal("Karşı taraf oturumu sonlandırdı.", (host ?? _host).Next("ended")[0]);
     }
 
     [Fact]
@@ -116,6 +119,67 @@ public sealed class SessionTests : IClassFixture<RelayFixture>
         }
 
         EndByViewer();
+    }
+
+    [Fact]
+    public void AScreenChangeMadeWhileAFrameIsStillSendingReachesTheViewerOnceTheScreenIsStill()
+    {
+        // Ekranı gürültü kaplar: her kare büyüktür, tıkalı hatta host'un soket tamponları birkaç karede dolar.
+        var screen = Screen.PrimaryScreen!.Bounds;
+        using var noise = new Bitmap(screen.Width, screen.Height, PixelFormat.Format32bppRgb);
+        var bits = noise.LockBits(new Rectangle(Point.Empty, noise.Size), ImageLockMode.WriteOnly, noise.PixelFormat);
+        var bytes = new byte[bits.Stride * bits.Height];
+        new Random(3).NextBytes(bytes);
+        Marshal.Copy(bytes, 0, bits.Scan0, bytes.Length);
+        noise.UnlockBits(bits);
+        var patch = new Panel { Bounds = new Rectangle(400, 300, 100, 100), BackColor = Color.Red };
+        var shown = new ManualResetEventSlim();
+        Form? form = null;
+        var painter = new Thread(() =>
+        {
+            form = new Form
+            {
+                FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual,
+                Bounds = screen, ShowInTaskbar = false, BackgroundImage = noise,
+            };
+            form.Controls.Add(patch);
+            form.Shown += (_, _) => shown.Set();
+            Application.Run(form);
+        });
+        painter.Start();
+        using var link = new HeldLink(_relay.Port);
+        using var host = new Side(_relay, port: link.Port);
+        try
+        {
+            Assert.True(shown.Wait(30_000), "Pencere açılmadı.");
+            _viewer.Probe = new Point(450, 350);
+            Pair(host);
+            _viewer.Next("frame", 60);
+            link.WaitQuiet();
+            // Hat tıkalıyken ekran değişmeyi sürdürür, sonra yeşilde durur; hat açılınca son hali gitmeli.
+            link.Hold();
+            for (int i = 0; i < 20; i++)
+            {
+                form!.Invoke(() => patch.BackColor = i % 2 == 0 ? Color.Blue : Color.Red);
+                Thread.Sleep(300);
+            }
+            form!.Invoke(() => patch.BackColor = Color.Lime);
+            Thread.Sleep(1500);
+            link.Release();
+            Color last = default;
+            bool ShowsLime()
+            {
+                while (_viewer.Has("pixel")) last = (Color)_viewer.Next("pixel")[0]!;
+                return last.G > 200 && last.R < 60 && last.B < 60;
+            }
+            Assert.True(SpinWait.SpinUntil(ShowsLime, 15_000), "Görüntüleyende kalan renk: " + last);
+            EndByViewer(host);
+        }
+        finally
+        {
+            form?.Invoke(form.Close);
+            painter.Join(10_000);
+        }
     }
 
     [Fact]
