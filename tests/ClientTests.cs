@@ -122,7 +122,8 @@ public sealed class ClientTests
     [Fact]
     public void CaptureBenchMeasuresTheStandInDisplay()
     {
-        // Bölüm B değişen bir kare bekler: küçük bir pencere rengini durmadan değiştirir.
+        // Bölüm B değişen bir kare bekler: küçük bir pencere her adımda yeni bir renge geçer (iki renk
+        // arasında gidip gelse, iki adımda bir yoklayan yakalama hep aynı rengi görebilirdi).
         var (shown, stop) = (new ManualResetEventSlim(), new ManualResetEventSlim());
         var painter = new Thread(() =>
         {
@@ -133,9 +134,10 @@ public sealed class ClientTests
             };
             form.Shown += (_, _) => shown.Set();
             using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            int step = 0;
             timer.Tick += (_, _) =>
             {
-                form.BackColor = form.BackColor == Color.Red ? Color.Blue : Color.Red;
+                form.BackColor = Color.FromArgb(++step % 256, 0, 128);
                 if (stop.IsSet) form.Close();
             };
             timer.Start();
