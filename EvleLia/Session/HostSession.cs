@@ -82,13 +82,13 @@ public sealed class HostSession : IDisposable
         else if (channel == MediaChannel.Control && data.Length > 0)
         {
             // 1 = yönetici yetkisi isteği
-            if (data.Span[0] == 1) { Log.Info("Operatör yönetici yetkisi istedi."); ElevationRequested?.Invoke(); }
+            if (data.Span[0] == ControlOp.RequestElevation) { Log.Info("Operatör yönetici yetkisi istedi."); ElevationRequested?.Invoke(); }
         }
     }
 
     /// <summary>Yükseltmenin sonucunu karşı tarafa bildirir.</summary>
     public Task ReportElevationAsync(bool elevated)
-        => _peer.SendMediaAsync(MediaChannel.Control, new byte[] { 2, (byte)(elevated ? 1 : 0) });
+        => _peer.SendMediaAsync(MediaChannel.Control, new byte[] { ControlOp.ElevationState, (byte)(elevated ? 1 : 0) });
 
     /// <summary>
     /// Every GPU/DXGI object lives and dies on this task, so no other thread touches them.
@@ -145,7 +145,7 @@ public sealed class HostSession : IDisposable
                         {
                             blockedReported = true;
                             Log.Warn("Ekran yakalanamıyor (UAC/kilit ekranı olabilir) — karşı tarafa bildirildi.");
-                            _ = _peer.SendMediaAsync(MediaChannel.Control, new byte[] { 4, 1 });
+                            _ = _peer.SendMediaAsync(MediaChannel.Control, new byte[] { ControlOp.CaptureBlocked, 1 });
                         }
                     }
                     else
@@ -155,7 +155,7 @@ public sealed class HostSession : IDisposable
                         {
                             blockedReported = false;
                             Log.Info("Ekran yakalama normale döndü — karşı tarafa bildirildi.");
-                            _ = _peer.SendMediaAsync(MediaChannel.Control, new byte[] { 4, 0 });
+                            _ = _peer.SendMediaAsync(MediaChannel.Control, new byte[] { ControlOp.CaptureBlocked, 0 });
                         }
                     }
                     // İmleç konumu karelerden bağımsız, yalnız değiştiğinde gönderilir.
@@ -173,7 +173,7 @@ public sealed class HostSession : IDisposable
                             // Layout is kind 3, a visibility byte, then x and y as big-endian
                             // 16-bit values; the viewer reads the same six bytes.
                             _ = _peer.SendMediaAsync(MediaChannel.Control, new byte[]
-                            { 3, (byte)(vis ? 1 : 0), (byte)(px >> 8), (byte)(px & 0xFF), (byte)(py >> 8), (byte)(py & 0xFF) });
+                            { ControlOp.Cursor, (byte)(vis ? 1 : 0), (byte)(px >> 8), (byte)(px & 0xFF), (byte)(py >> 8), (byte)(py & 0xFF) });
                         }
                     }
 

@@ -43,7 +43,7 @@ public sealed class ViewerSession : IDisposable
     public Task SendFileAsync(string path, int xNorm = -1, int yNorm = -1) => _peer.SendFileAsync(path, xNorm, yNorm);
 
     /// <summary>Operatör yönetici yetkisi (UAC onayı) istiyor.</summary>
-    public Task RequestElevationAsync() => _peer.SendMediaAsync(MediaChannel.Control, new byte[] { 1 });
+    public Task RequestElevationAsync() => _peer.SendMediaAsync(MediaChannel.Control, new byte[] { ControlOp.RequestElevation });
 
     /// <summary>Karşı tarafın panosundan gelen metin (panoyu eşitleme).</summary>
     public event Action<string>? ClipboardText;
@@ -76,16 +76,16 @@ public sealed class ViewerSession : IDisposable
         if (channel == MediaChannel.Control)
         {
             var s = data.Span;
-            if (s.Length >= 6 && s[0] == 3)
+            if (s.Length >= 6 && s[0] == ControlOp.Cursor)
             {
                 bool vis = s[1] != 0;
                 // The inverse of the host's encoding; for example bytes 0x7F,0xFF give 32767, the
                 // middle of the screen.
-                int px = (s[2] << 8) | s[3], pz = (s[4] << 8) | s[5];
-                CursorMoved?.Invoke(vis, px, pz);
+                int px = (s[2] << 8) | s[3], py = (s[4] << 8) | s[5];
+                CursorMoved?.Invoke(vis, px, py);
             }
-            else if (s.Length >= 2 && s[0] == 4) CaptureBlocked?.Invoke(s[1] != 0);
-            else if (s.Length >= 2 && s[0] == 2) ElevationState?.Invoke(s[1] != 0);
+            else if (s.Length >= 2 && s[0] == ControlOp.CaptureBlocked) CaptureBlocked?.Invoke(s[1] != 0);
+            else if (s.Length >= 2 && s[0] == ControlOp.ElevationState) ElevationState?.Invoke(s[1] != 0);
         }
         else if (channel == MediaChannel.Clipboard)
         {
