@@ -9,8 +9,7 @@ public static class DeviceId
     {
         // The upper bound is exclusive, so every value has exactly 9 digits and none starts with
         // 0.
-        var n = RandomNumberGenerator.GetInt32(100_000_000, 1_000_000_000);
-        return ((uint)n).ToString();
+        return RandomNumberGenerator.GetInt32(100_000_000, 1_000_000_000).ToString();
     }
 
     public static bool IsValid(string? id) =>
