@@ -14,7 +14,7 @@ public enum MediaChannel : byte
 
 /// <summary>
 /// Şerit çerçeveleme + video paket formatı (ADR-0002). Çerçeve = [1 bayt tür][yük].
-/// Video yükü = [4 bayt frameId BE][1 bayt bayraklar][4 bayt genişlik BE][4 bayt yükseklik BE][H264].
+/// Video yükü = [4 bayt frameId BE][1 bayt bayraklar][4 bayt genişlik BE][4 bayt yükseklik BE][kodlanmış kare].
 /// </summary>
 public static class MediaFrame
 {
@@ -38,20 +38,20 @@ public static class VideoPacket
 {
     public const byte FlagKeyframe = 0x01;
 
-    public static byte[] Encode(uint frameId, bool keyframe, int width, int height, ReadOnlySpan<byte> h264)
+    public static byte[] Encode(uint frameId, bool keyframe, int width, int height, ReadOnlySpan<byte> payload)
     {
         // The fixed header is 13 bytes, so payload offset 13 must match Decode.
-        var p = new byte[4 + 1 + 4 + 4 + h264.Length]; // id + flags + W + H + payload
+        var p = new byte[4 + 1 + 4 + 4 + payload.Length]; // id + flags + W + H + payload
         BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(0), frameId);
         p[4] = keyframe ? FlagKeyframe : (byte)0;
         BinaryPrimitives.WriteInt32BigEndian(p.AsSpan(5), width);
         BinaryPrimitives.WriteInt32BigEndian(p.AsSpan(9), height);
-        h264.CopyTo(p.AsSpan(13));
+        payload.CopyTo(p.AsSpan(13));
         return p;
     }
 
     /// <summary>Width/Height: ekranın ORİJİNAL boyutu — viewer PointerEvent koordinatlarını buna göre eşler.</summary>
-    public static (uint FrameId, bool Keyframe, int Width, int Height, ReadOnlyMemory<byte> H264) Decode(ReadOnlyMemory<byte> p)
+    public static (uint FrameId, bool Keyframe, int Width, int Height, ReadOnlyMemory<byte> Payload) Decode(ReadOnlyMemory<byte> p)
     {
         var s = p.Span;
         var id = BinaryPrimitives.ReadUInt32BigEndian(s);
@@ -59,7 +59,7 @@ public static class VideoPacket
         var keyframe = (s[4] & FlagKeyframe) != 0;
         var w = BinaryPrimitives.ReadInt32BigEndian(s[5..]);
         var h = BinaryPrimitives.ReadInt32BigEndian(s[9..]);
-        // The packet must be at least 13 bytes long. The returned H264 slice shares the packet's
+        // The packet must be at least 13 bytes long. The returned payload slice shares the packet's
         // memory.
         return (id, keyframe, w, h, p[13..]);
     }

@@ -107,9 +107,9 @@ public class ProtocolTests
         Assert.Equal(FrameType.Relay, type);
         var (channel, body) = MediaFrame.Unwrap(payload);
         Assert.Equal(MediaChannel.Video, channel);
-        var (frameId, keyframe, width, height, h264) = VideoPacket.Decode(body);
+        var (frameId, keyframe, width, height, videoData) = VideoPacket.Decode(body);
         Assert.Equal((42u, true, 1920, 1080), (frameId, keyframe, width, height));
-        Assert.Equal(Data, h264.ToArray());
+        Assert.Equal(Data, videoData.ToArray());
         Assert.False(VideoPacket.Decode(VideoPacket.Encode(1, false, 1, 1, Data)).Keyframe);
 
         var start = FileTransfer.Start("rapor ş.pdf", 5_000_000_000, 250, 750);
