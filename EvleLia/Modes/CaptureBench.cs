@@ -6,7 +6,7 @@ using static Vortice.Direct3D11.D3D11;
 namespace EvleLia.Modes;
 
 /// <summary>
-/// Faz 0 ölçüm aracı — `--bench` ile çalışır. İki şeyi ölçer:
+/// Ölçüm aracı — `--bench` ile çalışır. İki şeyi ölçer:
 ///   1) Bolum A: canlı yakalama yapılabiliyor mu + dirty-rect/boşta-yoklama davranışı
 ///   2) Bolum B: sabit bir kareyi CPU'ya indirmenin (GPU→CPU readback) ve başka bir
 ///      dokuya kopyalamanın (GPU→GPU) maliyeti.
@@ -145,19 +145,19 @@ public static class CaptureBench
         Log.Info($"Kare formati: {desc.Format} {desc.Width}x{desc.Height}");
 
         // --- Kaynak: karenin GPU'daki sabit kopyasi ---
-        var stagingDesc = desc;
+        var sourceDesc = desc;
         // The duplicated texture belongs to the duplicator and is freed on Release, so a plain
         // default-usage copy keeps a stable source for every measured pass.
-        stagingDesc.Usage = ResourceUsage.Default;
-        stagingDesc.BindFlags = BindFlags.None;
-        stagingDesc.CPUAccessFlags = CpuAccessFlags.None;
-        stagingDesc.MiscFlags = ResourceOptionFlags.None;
+        sourceDesc.Usage = ResourceUsage.Default;
+        sourceDesc.BindFlags = BindFlags.None;
+        sourceDesc.CPUAccessFlags = CpuAccessFlags.None;
+        sourceDesc.MiscFlags = ResourceOptionFlags.None;
 
-        using var source = device.CreateTexture2D(stagingDesc);
+        using var source = device.CreateTexture2D(sourceDesc);
         context.CopyResource(source, frameTexture);
 
         // --- GPU->GPU kopya hedefi ---
-        using var destU = device.CreateTexture2D(stagingDesc); // ayni boyut ve format
+        using var copyTarget = device.CreateTexture2D(sourceDesc); // ayni boyut ve format
 
         // --- GPU->CPU indirme icin staging doku ---
         var readbackDesc = desc;
@@ -187,11 +187,11 @@ public static class CaptureBench
         }
 
         var copyStats = new Stats("GPU->GPU kopya (gonderim)", "ms");
-        for (int i = 0; i < 10; i++) { context.CopyResource(destU, source); context.Flush(); }
+        for (int i = 0; i < 10; i++) { context.CopyResource(copyTarget, source); context.Flush(); }
         for (int i = 0; i < MicroIterations; i++)
         {
             long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
-            context.CopyResource(destU, source);
+            context.CopyResource(copyTarget, source);
             // Without Flush the copy would only be queued, and the timing would show the cost of
             // recording the call instead of submitting it.
             context.Flush(); // gerçek async iş GPU'ya gidiyor - timing dogru olsun diye flush
@@ -228,7 +228,7 @@ public static class CaptureBench
         context.CopyResource(staging, src);
         // Map with Read waits for the copy to finish, so each timed pass covers the whole
         // GPU-to-CPU transfer.
-        var mapped = context.Map(staging, 0, MapMode.Read, MapFlags.None);
+        context.Map(staging, 0, MapMode.Read, MapFlags.None);
         // Yalnizca zamanlama olculuyor; eslenen bellege erisilmez.
         context.Unmap(staging, 0);
     }
