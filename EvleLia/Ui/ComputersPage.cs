@@ -184,10 +184,8 @@ public sealed class ComputersPage : Panel
     private void ShowSizeMenu()
     {
         var menu = new PopupMenu();
-        foreach (int n in PageSizes)
+        foreach (int size in PageSizes)
         {
-            // Copied into a local inside the loop so each menu item's lambda holds its own size.
-            int size = n;
             menu.Add(Glyph.Kind.Book, $"Sayfada {size} satır", () =>
             {
                 _pageSize = size;
@@ -340,11 +338,11 @@ public sealed class ComputersPage : Panel
     {
         // Each glyph sits in its own slot, left-packed in the icon column —
         // three separate buttons, no overlap on a selected row.
-        int third = which switch { RowIcon.Connect => 0, RowIcon.Edit => 1, _ => 2 };
+        int slot = which switch { RowIcon.Connect => 0, RowIcon.Edit => 1, _ => 2 };
         // Slots start 4px in and step 32px (30px box plus 2px gap): Connect at +4, Edit at +36,
         // Delete at +68, ending at 98 within the 98px column. Vertically the box is centred in the
         // row.
-        return new Rectangle(acts.X + 4 + third * 32, acts.Y + (acts.Height - IconSize) / 2, IconSize, IconSize);
+        return new Rectangle(acts.X + 4 + slot * 32, acts.Y + (acts.Height - IconSize) / 2, IconSize, IconSize);
     }
 
     private void PaintCard(object? sender, PaintEventArgs e)
