@@ -82,11 +82,11 @@ public sealed class HomePage : Panel
             Rectangle r = _connectCard.Face;
             Theme.Smooth(e.Graphics);
             Logo.PaintMark(e.Graphics, new RectangleF(r.X + 26, r.Y + 26, 56, 56));
-            Text2(e, "Uzaktan Kontrol", Theme.FontTitle, Theme.Text, r.X + 98, r.Y + 30, r.Width - 124);
-            Text2(e, "Başka bir bilgisayara bağlanın ve kontrol edin.",
-                  Theme.FontBody, Theme.TextDim, r.X + 98, r.Y + 58, r.Width - 124);
-            Text2(e, "Hedef ID", Theme.FontBodyStrong, Theme.Text,
-                  r.X + 26, _target.Top - 26, 240);
+            DrawText(e, "Uzaktan Kontrol", Theme.FontTitle, Theme.Text, r.X + 98, r.Y + 30, r.Width - 124);
+            DrawText(e, "Başka bir bilgisayara bağlanın ve kontrol edin.",
+                     Theme.FontBody, Theme.TextDim, r.X + 98, r.Y + 58, r.Width - 124);
+            DrawText(e, "Hedef ID", Theme.FontBodyStrong, Theme.Text,
+                     r.X + 26, _target.Top - 26, 240);
         };
 
         // Bu bilgisayarın ID'si
@@ -250,7 +250,7 @@ public sealed class HomePage : Panel
     }
 
     // ---------------------------------------------------------------- çizim yardımcıları
-    private static void Text2(PaintEventArgs e, string text, Font font, Color color, int x, int y, int w)
+    private static void DrawText(PaintEventArgs e, string text, Font font, Color color, int x, int y, int w)
         => TextRenderer.DrawText(e.Graphics, text, font,
             new Rectangle(x, y, w, font.Height + 6), color,
             TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
@@ -260,7 +260,7 @@ public sealed class HomePage : Panel
         Rectangle r = card.Face;
         Theme.Smooth(e.Graphics);
         Glyph.DrawInTile(e.Graphics, icon, new RectangleF(r.X + 26, r.Y + 26, 52, 52), tile, ink);
-        Text2(e, title, Theme.FontHeading, Theme.Text, r.X + 26, r.Y + 94, r.Width - 52);
+        DrawText(e, title, Theme.FontHeading, Theme.Text, r.X + 26, r.Y + 94, r.Width - 52);
     }
 
     private static void CardHeader(PaintEventArgs e, CardPanel card, Glyph.Kind icon, string title)
@@ -268,7 +268,7 @@ public sealed class HomePage : Panel
         Rectangle r = card.Face;
         Theme.Smooth(e.Graphics);
         Glyph.Draw(e.Graphics, icon, new RectangleF(r.X + 26, r.Y + 28, 22, 22), Theme.Accent, 1.8f);
-        Text2(e, title, Theme.FontHeading, Theme.Text, r.X + 58, r.Y + 27, r.Width - 180);
+        DrawText(e, title, Theme.FontHeading, Theme.Text, r.X + 58, r.Y + 27, r.Width - 180);
     }
 
     // ------------------------------------------------------------------ yerleşim
