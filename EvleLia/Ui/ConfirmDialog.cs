@@ -18,7 +18,7 @@ public sealed class ConfirmDialog : Form
         BackColor = Theme.Card;
         ForeColor = Theme.Text;
         Font = Theme.FontBody;
-        ClientSize = new Size(420, 236);
+        ClientSize = new Size(ModalStyle.Width, 236);
         DoubleBuffered = true;
         _title = title;
         // The icon is cosmetic; a failure to build it must not stop the dialog from opening.
@@ -32,7 +32,7 @@ public sealed class ConfirmDialog : Form
             Font = Theme.FontBody,
             ForeColor = Theme.TextDim,
             AutoSize = false,
-            Location = new Point(32, 80),
+            Location = new Point(ModalStyle.Inset, 80),
             Size = new Size(356, 62),
             BackColor = Color.Transparent,
         };

@@ -68,10 +68,10 @@ internal static class ModalStyle
     public static void PaintHeader(Form f, PaintEventArgs e, string title)
     {
         Theme.Smooth(e.Graphics);
-        // 32 matches Inset; the title starts 48px in, past the 34px mark plus a gap.
-        Logo.PaintMark(e.Graphics, new RectangleF(32, 26, 34, 34));
+        // The title starts 48px past Inset, past the 34px mark plus a gap.
+        Logo.PaintMark(e.Graphics, new RectangleF(Inset, 26, 34, 34));
         TextRenderer.DrawText(e.Graphics, title, Theme.FontTitle,
-            new Rectangle(32 + 48, 26, f.ClientSize.Width - 32 - (32 + 48), 34),
+            new Rectangle(Inset + 48, 26, f.ClientSize.Width - Inset - (Inset + 48), 34),
             Theme.Text, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
     }
 }

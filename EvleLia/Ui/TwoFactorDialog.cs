@@ -31,7 +31,7 @@ public sealed class TwoFactorDialog : Form
         BackColor = Theme.Card;
         ForeColor = Theme.Text;
         Font = Theme.FontBody;
-        ClientSize = new Size(420, 352);
+        ClientSize = new Size(ModalStyle.Width, 352);
         DoubleBuffered = true;
         try { Icon = Logo.CreateIcon(64); } catch { /* simge gerekli değil */ }
 
@@ -65,7 +65,7 @@ public sealed class TwoFactorDialog : Form
             Font = Theme.FontSecondary,
             ForeColor = Theme.Danger,
             AutoSize = false,
-            Location = new Point(32, 210),
+            Location = new Point(ModalStyle.Inset, 210),
             Size = new Size(contentW, 38),
             BackColor = Color.Transparent,
             TextAlign = ContentAlignment.MiddleCenter
@@ -151,11 +151,11 @@ public sealed class TwoFactorDialog : Form
 
         // alt bilgi satırı
         TextRenderer.DrawText(g, $"Telefonunuza ({_phone}) gönderilen 6 haneli kodu girin.",
-            Theme.FontBody, new Rectangle(32, 80, contentW, 48), Theme.TextDim,
+            Theme.FontBody, new Rectangle(ModalStyle.Inset, 80, contentW, 48), Theme.TextDim,
             TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
 
         // büyük hane kutusunun kenarlığı (iç parçası _code)
-        using (var path = Theme.RoundedRect(new RectangleF(32f, 140f, contentW, 60f), 10f))
+        using (var path = Theme.RoundedRect(new RectangleF(ModalStyle.Inset, 140f, contentW, 60f), 10f))
         using (var fill = new SolidBrush(Theme.InputFill))
         using (var border = new Pen(Theme.InputBorder, 1f))
         {
