@@ -92,7 +92,7 @@ public sealed class HeroBanner : Panel
         TextRenderer.DrawText(g, "Hoş geldiniz,", Theme.FontDisplay, new Rectangle(38, 44, textW, 40), Theme.Text,
             TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
         // An empty name shows a dash instead of a blank line.
-        TextRenderer.DrawText(g, $"{(_name.Length > 0 ? _name : "—")}", Theme.FontDisplay, new Rectangle(38, 82, textW, 40), Theme.Accent,
+        TextRenderer.DrawText(g, _name.Length > 0 ? _name : "—", Theme.FontDisplay, new Rectangle(38, 82, textW, 40), Theme.Accent,
             TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
         TextRenderer.DrawText(g, Credit, Theme.FontSecondary, new Rectangle(38, 136, textW, 24), Theme.TextFaint,
             TextFormatFlags.NoPrefix);
